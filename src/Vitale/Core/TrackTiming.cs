@@ -1,0 +1,3 @@
+namespace Vitale.Core;
+
+internal sealed record TrackTiming(double StartSeconds);
