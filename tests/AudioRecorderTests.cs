@@ -1,6 +1,5 @@
 using System.Text.Json;
 using NAudio.Wave;
-using Vitale.Core;
 using Vitale.Windows;
 using Xunit;
 
@@ -46,8 +45,8 @@ public sealed class AudioRecorderTests : IDisposable
             actual.Read(audio, 0, audio.Length);
             expected.Read(head, 0, head.Length);
             Assert.Equal(head, audio);
-            var timing = JsonSerializer.Deserialize<TrackTiming>(File.ReadAllText(Path.Combine(folder, track + "-000-timing.json")));
-            Assert.InRange(timing!.StartSeconds, 0, 0.5);
+            var timing = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, track + "-000-timing.json")));
+            Assert.InRange(timing.RootElement.GetProperty("StartSeconds").GetDouble(), 0, 0.5);
         }
     }
 
