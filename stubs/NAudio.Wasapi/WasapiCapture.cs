@@ -21,7 +21,7 @@ public sealed class MMDeviceEnumerator : IDisposable
     public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
     {
         var path = Environment.GetEnvironmentVariable(dataFlow == DataFlow.Render ? "STUB_RENDER_WAV" : "STUB_CAPTURE_WAV");
-        return string.IsNullOrEmpty(path) ? throw new InvalidOperationException($"No default {dataFlow} device.") : new(path!);
+        return string.IsNullOrEmpty(path) ? throw new InvalidOperationException($"No default {dataFlow} device.") : new(path);
     }
 
     public void Dispose() { }
